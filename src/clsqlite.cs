@@ -138,6 +138,7 @@ namespace cluster_api
 			
 			string linedata = string.Empty;
 			string title = string.Empty;
+			string marc = string.Empty;
 			
 			string tt245 = TitleTag;
 
@@ -152,6 +153,13 @@ namespace cluster_api
 					// first leader get cid 0.
 					if (linedata.ToLower().StartsWith("=ldr"))
 					{
+						// The record read so far is stored before the next one starts.
+						if (i_id > 0)
+						{
+							createControlCommand (insert_marc_rec, "MARC_DB", i_id, title, marc).ExecuteNonQuery ();
+						}
+						title = string.Empty;
+						marc = linedata;
 						// fid counts every non-blank line after the leader, selected or not, so
 						// "=001 ..." right after it gets fid 1.
 						field_counter = 0;
@@ -159,6 +167,7 @@ namespace cluster_api
 					}
 					else
 					{
+						marc += "\n" + linedata;
 						field_counter += 1;
 						if(linedata.StartsWith("=" + tt245.Substring(0,3)))
 						{
@@ -269,6 +278,10 @@ namespace cluster_api
 				}
 			}
 			sr.Close();
+			if (i_id > 0)
+			{
+				createControlCommand (insert_marc_rec, "MARC_DB", i_id, title, marc).ExecuteNonQuery ();
+			}
 			sqlitetransaction.Commit ();
 			sqliteconnection.Close ();
 			sqliteconnection.Dispose ();

@@ -86,6 +86,19 @@ namespace cluster_api
 		}
 
 		[Fact]
+		public void Load_StoresEachRecordInMarcDb_WithItsOwnTitleAndLines ()
+		{
+			clsqlite sqlite = Load (new string[] { "001" },
+				"=LDR  00000nam", "=001  ocm1", "=245  10$aFirst title",
+				"", "=LDR  00000nam", "=001  ocm2");
+
+			Assert.Equal (new List<string> {
+				"1|First title|=LDR  00000nam\n=001  ocm1\n=245  10$aFirst title",
+				"2||=LDR  00000nam\n=001  ocm2"
+			}, Rows (sqlite, "SELECT id, title, marc FROM MARC_DB ORDER BY id"));
+		}
+
+		[Fact]
 		public void Query_GroupsValuesIgnoringCase_WithCountAndCids ()
 		{
 			clsqlite sqlite = Load (new string[] { "all" },
