@@ -80,7 +80,7 @@ namespace cluster_api
 		/// </summary>
 		public void DoSQLite(string marc_file, string[] fields)
 		{
-			SqliteConnection sqliteconnection = MakeConnection (global_connection_string );
+			using SqliteConnection sqliteconnection = MakeConnection (global_connection_string );
 			sqliteconnection.Open();
 			SqliteCommand sqlitecommand = sqliteconnection.CreateCommand ();
 			// Turning off synchronous writes speeds the bulk load, but a crash mid-load can leave
@@ -102,7 +102,7 @@ namespace cluster_api
 			//must start a transaction in order to get to load thousands of rows in a few ms
 			
 			
-			SqliteTransaction sqlitetransaction = sqliteconnection.BeginTransaction ();
+			using SqliteTransaction sqlitetransaction = sqliteconnection.BeginTransaction ();
 			
 
 			// The table creation and every insert share one transaction, so nothing is committed
@@ -143,7 +143,7 @@ namespace cluster_api
 			string tt245 = TitleTag;
 
 			UTF8Encoding enc = new UTF8Encoding (false);
-			StreamReader sr = new StreamReader(marc_file, enc, false);
+			using StreamReader sr = new StreamReader(marc_file, enc, false);
 			while (sr.Peek() > -1)
 			{
 				linedata = sr.ReadLine();
@@ -206,7 +206,7 @@ namespace cluster_api
 						}
 						else
 						{
-							if (linedata.Length > 8)
+							if (linedata.Length > 7)
 							{
 								ind1 = linedata.Substring(6, 1);
 								ind2 = linedata.Substring(7, 1);
