@@ -68,9 +68,7 @@ namespace cluster_api
 		
 		public SqliteConnection MakeConnection(string host)
 		{
-			SqliteConnection retvar;
-			retvar = new SqliteConnection("uri=file:" + host);
-			return retvar;
+			return new SqliteConnection("uri=file:" + host);
 		}
 		
 		
@@ -309,9 +307,7 @@ namespace cluster_api
 			fields = fields.TrimEnd(" or".ToCharArray());
 			
 			
-			string Query = "SELECT field_data, count(field_data), group_concat(cid) from (Select field_data, cid from MARC_FIELDS  where " + fields + " order by field_data, cid) group by UPPER(field_data)";
-
-			cmd.CommandText = Query;
+			cmd.CommandText = "SELECT field_data, count(field_data), group_concat(cid) from (Select field_data, cid from MARC_FIELDS  where " + fields + " order by field_data, cid) group by UPPER(field_data)";
 
 			try
 			{
