@@ -138,7 +138,7 @@ namespace cluster_api
 			string title = string.Empty;
 			string marc = string.Empty;
 			
-			string tt245 = TitleTag;
+			string title_tag = TitleTag;
 
 			UTF8Encoding enc = new UTF8Encoding (false);
 			using StreamReader sr = new StreamReader(marc_file, enc, false);
@@ -167,7 +167,7 @@ namespace cluster_api
 					{
 						marc += "\n" + linedata;
 						field_counter += 1;
-						if(linedata.StartsWith("=" + tt245.Substring(0,3)))
+						if(linedata.StartsWith("=" + title_tag.Substring(0,3)))
 						{
 							//extract words from the title tag
 							if(linedata.IndexOf("$") > -1 && linedata.IndexOf("$") + 2 < linedata.Length)
